@@ -32,8 +32,6 @@ internal sealed class TunnelCore : ProcessCore
         }
     }
 
-    protected override void OnExited() => _captured = null;
-
     /// <summary>结束穿透程序的整个进程树。</summary>
     public void Stop() => Running("穿透没有在运行。").Kill(true);
 }

@@ -70,7 +70,8 @@ public class SettingsTests : PluginTest
         Assert.Equal(("1.21.1", 30000), (s.VersionId, s.Port));
         s.Kind = "paper";
         s.Save(Data);
-        Assert.Equal(("1.21.1", "paper"), (PluginSettings.Load(Data).VersionId, PluginSettings.Load(Data).Kind));
+        PluginSettings loaded = PluginSettings.Load(Data);
+        Assert.Equal(("1.21.1", "paper"), (loaded.VersionId, loaded.Kind));
     }
 
     [Fact]
