@@ -122,10 +122,10 @@ internal sealed class ServerTunnelPage
                 break;
             }
         }
-        // When the saved id matches no scanned version, the first entry is shown. That fallback is
-        // not written to settings until the user picks a version, because the handler is attached
-        // after this line.
-        _versionBox.SelectedIndex = selected >= 0 ? selected : 0;
+        // When the saved id matches no scanned version, the first entry is shown, or none when the
+        // list is empty. That fallback is not written to settings until the user picks a version,
+        // because the handler is attached after this line.
+        _versionBox.SelectedIndex = selected >= 0 || _versions.Count == 0 ? selected : 0;
         _versionBox.SelectionChanged += (_, _) =>
         {
             if (_suppress)
