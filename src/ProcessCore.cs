@@ -40,7 +40,6 @@ internal abstract class ProcessCore
             // 等异步读完剩下的输出，退出码那行排在最后
             p.WaitForExit();
             IsRunning = false;
-            OnExited();
             Emit($"进程已退出，退出码 {p.ExitCode}。");
             Changed();
         };
@@ -62,10 +61,6 @@ internal abstract class ProcessCore
     }
 
     protected virtual void OnLine(string line) => Emit(line);
-
-    protected virtual void OnExited()
-    {
-    }
 
     protected void Emit(string line) => Output?.Invoke(line);
 

@@ -16,7 +16,10 @@ internal enum ServerKind
 /// </summary>
 internal sealed partial class ServerCore : ProcessCore
 {
-    public bool IsReady { get; private set; }
+    private bool _ready;
+
+    /// <summary>出现 Done 行后就绪；没在运行就不算。</summary>
+    public bool IsReady => IsRunning && _ready;
     public string RunningVersionId { get; private set; } = "";
     public int RunningPort { get; private set; }
 
@@ -76,7 +79,7 @@ internal sealed partial class ServerCore : ProcessCore
 
     public void Start(string java, string dir, string jar, int memoryMB, string versionId, int port)
     {
-        IsReady = false;
+        _ready = false;
         RunningVersionId = versionId;
         RunningPort = port;
         Run(java, $"-Xmx{memoryMB}M -jar \"{jar}\" nogui", dir);
@@ -85,14 +88,12 @@ internal sealed partial class ServerCore : ProcessCore
     protected override void OnLine(string line)
     {
         base.OnLine(line);
-        if (!IsReady && DoneLine().IsMatch(line))
+        if (!_ready && DoneLine().IsMatch(line))
         {
-            IsReady = true;
+            _ready = true;
             Changed();
         }
     }
-
-    protected override void OnExited() => IsReady = false;
 
     /// <summary>把一行命令写进服务端控制台。</summary>
     public void Send(string command)
